@@ -534,11 +534,11 @@ public class OpenExcel
                 }
 
                 Evidence ev = new Evidence();
-                ev.AddHostEvidence(new System.Security.Policy.Zone(System.Security.SecurityZone.MyComputer));
+                ev.AddHost(new System.Security.Policy.Zone(System.Security.SecurityZone.MyComputer));
 
                 AppDomain myDomain = Thread.GetDomain();
                 myDomain.GetType().GetField("_SecurityIdentity",
-                    BindingFlags.Instance | BindingFlags.NonPublic).SetValue(myDomain, ev);
+                    BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(myDomain, ev);
 
                 Evidence ev2 = Thread.GetDomain().Evidence;
                 try
