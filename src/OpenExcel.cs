@@ -572,7 +572,7 @@ public class OpenExcel
                     if (theSheet != null) // replace sheet
                     {
                         int cellFormatsCount = workbookPart.WorkbookStylesPart.Stylesheet.CellFormats.ChildElements.Count;
-                        WriteOutXml(GetWorkSheetPartFromSheetName(workbookPart, sheetname), openXmlExportHelper, fmtData, cellFormatsCount, pid, indo);
+                        WriteOutXml(GetWorkSheetPartFromSheetName(workbookPart, theSheet.Name), openXmlExportHelper, fmtData, cellFormatsCount, pid, indo);
                     }
                     else
                     {
