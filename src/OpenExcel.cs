@@ -1054,7 +1054,7 @@ public class OpenExcel
                             myDateValue = DateTime.Parse(_columnValue, System.Globalization.CultureInfo.InvariantCulture);
 
                             // The value length picks the style: 10 characters for a plain date, 8
-                            // for a time, anything else for date and time.
+                            // for a time (its serial keeps no date), anything else for date and time.
                             if (_columnValue.Trim().Length == 10) 
                             {
                                 dataFormat = cellFormatsCount - 5;
@@ -1063,6 +1063,7 @@ public class OpenExcel
                             else if (_columnValue.Trim().Length == 8 ) 
                             {
                                 dataFormat = cellFormatsCount - 6;
+                                myDateValue = new DateTime(myDateValue.TimeOfDay.Ticks);
                                 attributes.Add(new OpenXmlAttribute("s", null, dataFormat.ToString()));
                             } 
                             else 
