@@ -1099,7 +1099,7 @@ public class OpenExcel
         {
             writer.WriteStartElement(new Worksheet());
             //If Date exist then populate Column Style
-            if (fmtData.IndexOf('D') > 0) 
+            if (fmtData.IndexOf('D') >= 0) 
             {
                 writer.WriteStartElement(new Columns());
                 int columnId = 1;
