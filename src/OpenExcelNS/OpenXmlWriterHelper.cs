@@ -68,7 +68,8 @@ namespace OpenExcelNS
 
 		/// <summary>
 		/// Writes one cell with the caller's attributes (reference and style). A Date value is the OLE
-		/// serial number the caller computed. An empty value gives a cell with no value.
+		/// serial number the caller computed; a logical value is true when it starts with 1, T or Y. An
+		/// empty value gives a cell with no value.
 		/// </summary>
 		public void WriteCellValueSax(OpenXmlPartWriterWithRaw writer, string value, CellValues type, string cellReference, int styleIndex, List<OpenXmlAttribute> attributes)
 		{
