@@ -12,13 +12,6 @@ public class ExportTests
         return Program.Export(textFile, book, sheet, formats, "dd/mm/yyyy");
     }
 
-    static (string Meta, string Data) Read(string book, string sheet)
-    {
-        string fil = Workbooks.TempFile(".fil");
-        string meta = new OpenExcel().ReadOpenedExcelFileSAX(book, sheet, fil, "", '\0', false, false, false);
-        return (meta, File.ReadAllText(fil));
-    }
-
     [Fact]
     public void ExportsRowsToNewWorkbookThatReadsBack()
     {
@@ -26,7 +19,7 @@ public class ExportTests
         Assert.Equal("0\t", Export(book, "Data", "Name\tAmount\tBorn\tStart\tStamp\tActive\tNote\n" +
                                                  "Alice\t12.5\t2024-03-01\t10:30:00\t2024-03-01 10:30:00\tT\tfirst\n" +
                                                  "Bob\t-3\t\t\t\tF\t\n"));
-        var read = Read(book, "Data");
+        var read = Workbooks.Read(book, "Data");
         Assert.Equal("Alice\t12.5\t2024-03-01\t10:30:00\t2024-03-01 10:30:00\t1\tfirst\r\nBob\t-3\t\t\t\t0\t \r\n", read.Data);
         Assert.Contains("3:10:0:0:0:0:1:0:0\t4:8:0:0:0:0:0:1:0\t5:19:0:0:0:0:0:0:1\t", read.Meta);
     }
@@ -38,8 +31,8 @@ public class ExportTests
         Assert.Equal("0\t", Export(book, "Second", "Name\nold\n"));
         Assert.Equal("0\t", Export(book, "second", "Name\nnew\n"));
         Assert.Equal("First\tSecond\r\n", new OpenExcel().GetSheetNames(book));
-        Assert.Equal("new\r\n", Read(book, "Second").Data);
-        Assert.Equal("2024-03-01\r\n", Read(book, "First").Data);
+        Assert.Equal("new\r\n", Workbooks.Read(book, "Second").Data);
+        Assert.Equal("2024-03-01\r\n", Workbooks.Read(book, "First").Data);
     }
 
     [Fact]

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using System.Text;
 using Xunit;
 
 public class ReadTests
@@ -16,13 +14,6 @@ public class ReadTests
             new[] { "2:45352", "3:45352.4375", "4:3" } }),
         ("Long", new[] { new[] { "N" } }.Concat(Enumerable.Repeat(new[] { "0:1" }, 149)).ToArray()));
 
-    static (string Meta, string Data) Read(string sheet, string fields = "", char separator = '\0', bool isAscii = false, bool onlyMeta = false, bool onlyHeader = false)
-    {
-        string fil = Workbooks.TempFile(".fil");
-        string meta = new OpenExcel().ReadOpenedExcelFileSAX(book, sheet, fil, fields, separator, isAscii, onlyMeta, onlyHeader);
-        return (meta, File.Exists(fil) ? File.ReadAllText(fil, isAscii ? Encoding.GetEncoding("iso-8859-1") : Encoding.UTF8) : null);
-    }
-
     [Fact]
     public void GetSheetNamesJoinsNamesWithTabs()
     {
@@ -33,7 +24,7 @@ public class ReadTests
     [Fact]
     public void ReadsSheetIntoDataFileWithProfile()
     {
-        var read = Read("Data");
+        var read = Workbooks.Read(book, "Data");
         Assert.Equal("Alice\t12.345679\t2024-03-01\t10:30:00\r\nBob\t\t1999-12-31\t12:00:00\r\nMuñoz\t0.00001\t\t\r\n", read.Data);
         Assert.Equal("5:32\r\nName\tAmount\tBorn\tStart\t\r\n" +
                      "1:6:0:3:0:0:0:0:0\t2:9:6:0:0:2:0:0:0\t3:10:0:0:0:0:2:0:0\t4:8:0:0:0:0:0:2:0\t\r\n", read.Meta);
@@ -42,7 +33,7 @@ public class ReadTests
     [Fact]
     public void ReadsCustomDateStylesAsDatesAndQuotedTextStyleAsNumber()
     {
-        var read = Read("Custom");
+        var read = Workbooks.Read(book, "Custom");
         Assert.Equal("2024-03-01\t2024-03-01 10:30:00\t3\r\n", read.Data);
         Assert.Equal("3:30\r\nDay\tStamp\tDays\t\r\n1:10:0:0:0:0:1:0:0\t2:19:0:0:0:0:0:0:1\t3:1:0:0:0:1:0:0:0\t\r\n", read.Meta);
     }
@@ -50,7 +41,7 @@ public class ReadTests
     [Fact]
     public void ReadsChosenColumnsPaddingMissingCells()
     {
-        var read = Read("Data", "Name\tStart");
+        var read = Workbooks.Read(book, "Data", "Name\tStart");
         Assert.Equal("Alice\t10:30:00\r\nBob\t12:00:00\r\nMuñoz\t\r\n", read.Data);
         Assert.Equal("5:19\r\nName\tStart\t\r\n1:6:0:3:0:0:0:0:0\t4:8:0:0:0:0:0:2:0\t\r\n", read.Meta);
     }
@@ -58,7 +49,7 @@ public class ReadTests
     [Fact]
     public void OnlyMetaWritesNoDataAndSamplesAHundredRows()
     {
-        var read = Read("Long", onlyMeta: true);
+        var read = Workbooks.Read(book, "Long", onlyMeta: true);
         Assert.Null(read.Data);
         Assert.Equal("101:1\r\nN\t\r\n1:1:0:0:0:99:0:0:0\t\r\n", read.Meta);
     }
@@ -66,13 +57,13 @@ public class ReadTests
     [Fact]
     public void OnlyColumnHeaderGivesHeaders()
     {
-        Assert.Equal("2:19\r\nName\tAmount\tBorn\tStart\t\r\n\r\n", Read("Data", onlyHeader: true).Meta);
+        Assert.Equal("2:19\r\nName\tAmount\tBorn\tStart\t\r\n\r\n", Workbooks.Read(book, "Data", onlyHeader: true).Meta);
     }
 
     [Fact]
     public void IsAsciiWritesLatin1AndCountsItsBytes()
     {
-        var read = Read("Data", isAscii: true);
+        var read = Workbooks.Read(book, "Data", isAscii: true);
         Assert.EndsWith("Muñoz\t0.00001\t\t\r\n", read.Data);
         Assert.Contains("\t\r\n1:5:0:3:", read.Meta);
     }
@@ -80,7 +71,7 @@ public class ReadTests
     [Fact]
     public void SeparatorReplacesPointInNumbersAndDecimalCount()
     {
-        var read = Read("Data", separator: ',');
+        var read = Workbooks.Read(book, "Data", separator: ',');
         Assert.StartsWith("Alice\t12,345679\t", read.Data);
         Assert.Contains("Muñoz\t0,00001\t", read.Data);
         Assert.Contains("2:9:6:0:0:2:0:0:0", read.Meta);
@@ -89,6 +80,6 @@ public class ReadTests
     [Fact]
     public void UnknownSheetGivesErrorWithCellPosition()
     {
-        Assert.EndsWith("\n\n( A1 )", Read("Missing").Meta);
+        Assert.EndsWith("\n\n( A1 )", Workbooks.Read(book, "Missing").Meta);
     }
 }

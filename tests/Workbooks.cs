@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,6 +19,17 @@ static class Workbooks
     public static string TempFile(string extension)
     {
         return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
+    }
+
+    /// <summary>
+    /// Reads a sheet as the calling program does: the returned profile, and the data file's text or
+    /// null when none was written.
+    /// </summary>
+    public static (string Meta, string Data) Read(string book, string sheet, string fields = "", char separator = '\0', bool isAscii = false, bool onlyMeta = false, bool onlyHeader = false)
+    {
+        string fil = TempFile(".fil");
+        string meta = new OpenExcel().ReadOpenedExcelFileSAX(book, sheet, fil, fields, separator, isAscii, onlyMeta, onlyHeader);
+        return (meta, File.Exists(fil) ? File.ReadAllText(fil, isAscii ? Encoding.GetEncoding("iso-8859-1") : Encoding.UTF8) : null);
     }
 
     public static string Build(params (string Name, string[][] Rows)[] sheets)
