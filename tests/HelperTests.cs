@@ -1,4 +1,6 @@
+using DocumentFormat.OpenXml.Spreadsheet;
 using OpenExcelNS;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -36,6 +38,12 @@ public class HelperTests
         string[] others = { "0.00", "#,##0 \"days\"", "[Red]0.00", "0.00E+00", "General", "0\\d", "_(0_)", "0*s" };
         Assert.All(dates, format => Assert.True(new FormatReader() { FormatString = format }.IsDateFormatString(), format));
         Assert.All(others, format => Assert.False(new FormatReader() { FormatString = format }.IsDateFormatString(), format));
+    }
+
+    [Fact]
+    public void BlankStyledCellIsNoDate()
+    {
+        Assert.False(DateTimeFormatHelper.IsDateTimeCell(new Cell() { StyleIndex = 1 }, CultureInfo.InvariantCulture.NumberFormat));
     }
 
     [Fact]

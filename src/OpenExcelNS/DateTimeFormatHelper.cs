@@ -101,11 +101,9 @@ namespace OpenExcelNS
 		/// </summary>
 		public static bool IsDateTimeCell(Cell cell, NumberFormatInfo invariantProvider)
 		{
-			if (cell.StyleIndex == null) return false;
+			if (cell.StyleIndex == null || cell.CellValue == null) return false;
 
 			double val;
-			// CellValue must not be null for a styled cell, since its Text is read here without a
-			// check.
 			if (!double.TryParse(cell.CellValue.Text, NumberStyles.Any, invariantProvider, out val))
 				return false;
 
