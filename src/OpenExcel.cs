@@ -202,6 +202,7 @@ public class OpenExcel
                     if (reader.ElementType == typeof(Cell))
                     {
                         currentCell = (Cell)reader.LoadCurrentElement();
+                        int nextColumnIndex = cell_idx;
                         if (currentCell.CellReference != null)
                         {
                             // A cell without a reference is treated as column A.
@@ -256,6 +257,12 @@ public class OpenExcel
                             }
 
                             prevCell = currentCell;
+                        }
+                        else
+                        {
+                            // An ignored cell leaves the column position as it was, so the row
+                            // still gets its trailing padding.
+                            cell_idx = nextColumnIndex;
                         }
                     }
                     else if (reader.ElementType == typeof(Row))

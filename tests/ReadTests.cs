@@ -12,7 +12,7 @@ public class ReadTests
         ("Custom", new[] {
             new[] { "Day", "Stamp", "Days" },
             new[] { "2:45352", "3:45352.4375", "4:3" } }),
-        ("Long", new[] { new[] { "N" } }.Concat(Enumerable.Repeat(new[] { "0:1" }, 149)).ToArray()));
+        ("Long", new[] { new[] { "N", "M" } }.Concat(Enumerable.Repeat(new[] { "0:1" }, 148)).Concat(new[] { new[] { "0:1", null, "0:2" } }).ToArray()));
 
     [Fact]
     public void GetSheetNamesJoinsNamesWithTabs()
@@ -28,6 +28,8 @@ public class ReadTests
         Assert.Equal("Alice\t12.345679\t2024-03-01\t10:30:00\r\nBob\t\t1999-12-31\t12:00:00\r\nMuñoz\t0.00001\t\t\r\n", read.Data);
         Assert.Equal("5:32\r\nName\tAmount\tBorn\tStart\t\r\n" +
                      "1:6:0:3:0:0:0:0:0\t2:9:6:0:0:2:0:0:0\t3:10:0:0:0:0:2:0:0\t4:8:0:0:0:0:0:2:0\t\r\n", read.Meta);
+        // A cell right of the columns found in the first 100 rows is dropped, and its row keeps its width.
+        Assert.EndsWith("1\t\r\n1\t\r\n", Workbooks.Read(book, "Long").Data);
     }
 
     [Fact]
@@ -51,7 +53,7 @@ public class ReadTests
     {
         var read = Workbooks.Read(book, "Long", onlyMeta: true);
         Assert.Null(read.Data);
-        Assert.Equal("101:1\r\nN\t\r\n1:1:0:0:0:99:0:0:0\t\r\n", read.Meta);
+        Assert.Equal("101:2\r\nN\tM\t\r\n1:1:0:0:0:99:0:0:0\t2:1:0:0:0:0:0:0:0\t\r\n", read.Meta);
     }
 
     [Fact]
