@@ -968,7 +968,7 @@ public class OpenExcel
                 {
                     try
                     {
-                        cell_value = decimal.Parse(cell_value, NumberStyles.Float , CultureInfo.InvariantCulture).ToString(invariantProvider);
+                        cell_value = decimal.Parse(cell_value, NumberStyles.Float , invariantProvider).ToString(invariantProvider);
                     }
                     catch (Exception) 
                     {

@@ -8,7 +8,7 @@ public class ReadTests
             new[] { "Name", "'Amount", "Born", "Start" },
             new[] { "Alice", "0:12.3456789", "1:45352", "5:0.4375" },
             new[] { "'Bob", null, "1:36525", "5:0.5" },
-            new[] { "Muñoz", "0:0.00001" } }),
+            new[] { "Muñoz", "0:0.000015" } }),
         ("Custom", new[] {
             new[] { "Day", "Stamp", "Days" },
             new[] { "2:45352", "3:45352.4375", "4:3" } }),
@@ -25,7 +25,7 @@ public class ReadTests
     public void ReadsSheetIntoDataFileWithProfile()
     {
         var read = Workbooks.Read(book, "Data");
-        Assert.Equal("Alice\t12.345679\t2024-03-01\t10:30:00\r\nBob\t\t1999-12-31\t12:00:00\r\nMuñoz\t0.00001\t\t\r\n", read.Data);
+        Assert.Equal("Alice\t12.345679\t2024-03-01\t10:30:00\r\nBob\t\t1999-12-31\t12:00:00\r\nMuñoz\t0.000015\t\t\r\n", read.Data);
         Assert.Equal("5:32\r\nName\tAmount\tBorn\tStart\t\r\n" +
                      "1:6:0:3:0:0:0:0:0\t2:9:6:0:0:2:0:0:0\t3:10:0:0:0:0:2:0:0\t4:8:0:0:0:0:0:2:0\t\r\n", read.Meta);
         // A cell right of the columns found in the first 100 rows is dropped, and its row keeps its width.
@@ -66,7 +66,7 @@ public class ReadTests
     public void IsAsciiWritesLatin1AndCountsItsBytes()
     {
         var read = Workbooks.Read(book, "Data", isAscii: true);
-        Assert.EndsWith("Muñoz\t0.00001\t\t\r\n", read.Data);
+        Assert.EndsWith("Muñoz\t0.000015\t\t\r\n", read.Data);
         Assert.Contains("\t\r\n1:5:0:3:", read.Meta);
     }
 
@@ -75,7 +75,7 @@ public class ReadTests
     {
         var read = Workbooks.Read(book, "Data", separator: ',');
         Assert.StartsWith("Alice\t12,345679\t", read.Data);
-        Assert.Contains("Muñoz\t0,00001\t", read.Data);
+        Assert.Contains("Muñoz\t0,000015\t", read.Data);
         Assert.Contains("2:9:6:0:0:2:0:0:0", read.Meta);
     }
 
