@@ -211,9 +211,9 @@ public class OpenExcel
                         {
                             cell_idx = 1;
                         }
-                        // Cells beyond the column range found by the scan are ignored. This keeps
+                        // Cells outside the column range found by the scan are ignored. This keeps
                         // every row the same width.
-                        if (cell_idx <= lastColumnIndex)
+                        if (cell_idx >= firstColumnIndex && cell_idx <= lastColumnIndex)
                         {
 			    firstColumnIndex = PrependCellPad(firstColumnIndex, ref bw);
 

@@ -12,7 +12,7 @@ public class ReadTests
         ("Custom", new[] {
             new[] { "Day", "Stamp", "Days" },
             new[] { "2:45352", "3:45352.4375", "4:3" } }),
-        ("Long", new[] { new[] { "N", "M" } }.Concat(Enumerable.Repeat(new[] { "0:1" }, 148)).Concat(new[] { new[] { "0:1", null, "0:2" } }).ToArray()));
+        ("Long", new[] { new[] { null, "N", "M" } }.Concat(Enumerable.Repeat(new[] { null, "0:1" }, 148)).Concat(new[] { new[] { "0:3", "0:1", null, "0:2" } }).ToArray()));
 
     [Fact]
     public void GetSheetNamesJoinsNamesWithTabs()
@@ -28,7 +28,7 @@ public class ReadTests
         Assert.Equal("Alice\t12.345679\t2024-03-01\t10:30:00\r\nBob\t\t1999-12-31\t12:00:00\r\nMuñoz\t0.000015\t\t\r\n", read.Data);
         Assert.Equal("5:32\r\nName\tAmount\tBorn\tStart\t\r\n" +
                      "1:6:0:3:0:0:0:0:0\t2:9:6:0:0:2:0:0:0\t3:10:0:0:0:0:2:0:0\t4:8:0:0:0:0:0:2:0\t\r\n", read.Meta);
-        // A cell right of the columns found in the first 100 rows is dropped, and its row keeps its width.
+        // Cells left and right of the columns found in the first 100 rows are dropped, and the row keeps its width.
         Assert.EndsWith("1\t\r\n1\t\r\n", Workbooks.Read(book, "Long").Data);
     }
 
