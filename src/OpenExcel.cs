@@ -29,7 +29,7 @@ public class OpenExcel
     private bool is_ascii = false;
     private bool only_meta = false;
     private bool only_column_header = false;
-    private NumberFormatInfo invariantProvider = new NumberFormatInfo();
+    private NumberFormatInfo numberFormat = new NumberFormatInfo();
 
     EventWaitHandle eventThreadReadDone;
     EventWaitHandle eventMainWriteDone;
@@ -39,8 +39,8 @@ public class OpenExcel
     private char cell_type = 'U';
     private string cell_value = String.Empty;
 
-    private StringBuilder sb = new StringBuilder(524288);
-    private StringBuilder sch = new StringBuilder(524288);
+    private StringBuilder cell_text = new StringBuilder(524288);
+    private StringBuilder header_text = new StringBuilder(524288);
 
     private int cell_idx = 1;
     private int cell_inc_idx = 1;
@@ -179,8 +179,8 @@ public class OpenExcel
 
     /// <summary>
     /// Walks the sheet row by row and writes selected data rows as tab-separated lines. Row 1 is
-    /// not written; it fills sheetFieldMap and the header text in sch. Every visited column also
-    /// updates its statistics.
+    /// not written; it fills sheetFieldMap and header_text. Every visited column also updates its
+    /// statistics.
     /// </summary>
     private void ProcessXLSX(OpenXmlReader reader, BinaryWriter bw, WorkbookPart workbookPart, OpenXmlElement[] sharedStringArray, int firstColumnIndex, int lastColumnIndex)
     {
@@ -224,14 +224,14 @@ public class OpenExcel
                                 // line does not start with a tab.
                                 if (only_meta == false && first_cell == false)
                                 {
-                                    sb.Append("\t");
+                                    cell_text.Append("\t");
                                 }
 
                                 ExtractCellInfo(workbookPart, sharedStringArray);
 
                                 if (only_meta == false)
                                 {
-                                    sb.Append(cell_value);
+                                    cell_text.Append(cell_value);
 
                                     OutputCellWrite(bw);
                                 }
@@ -251,9 +251,9 @@ public class OpenExcel
 
                             if (only_meta == false)
                             {
-                                // sb holds only the current cell's text, separator included. It is
-                                // cleared so the next cell's bytes are not written again.
-                                sb.Clear();
+                                // cell_text holds only the current cell's text, separator included.
+                                // It is cleared so the next cell's bytes are not written again.
+                                cell_text.Clear();
                             }
 
                             prevCell = currentCell;
@@ -394,12 +394,12 @@ public class OpenExcel
                     // asks the helper whether a cell is a date.
                     DateTimeFormatHelper.SetupDateTimeFormats(workbookPart);
 
-                    invariantProvider.NumberDecimalSeparator = CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator;
+                    numberFormat.NumberDecimalSeparator = CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator;
                     // A zero separator keeps the invariant "."; any other character replaces it in
                     // numbers written out and in the decimal count.
                     if (point_separator != 0)
                     {
-                        invariantProvider.NumberDecimalSeparator = point_separator.ToString();
+                        numberFormat.NumberDecimalSeparator = point_separator.ToString();
                     }
 
                     using (OpenXmlReader reader = OpenXmlReader.Create(workSheetPart))
@@ -558,7 +558,7 @@ public class OpenExcel
                 }
             }
 
-            OpenXmlWriterHelper openXmlExportHelper = new OpenXmlWriterHelper(invariantProvider);
+            OpenXmlWriterHelper openXmlExportHelper = new OpenXmlWriterHelper(numberFormat);
 
             // Sheet names longer than 31 characters are not accepted by spreadsheet applications.
             if (sheetname.Length > 31)
@@ -675,7 +675,7 @@ public class OpenExcel
         else
         {
             sb.AppendFormat("{0}:{1}\r\n", row_idx, max_col_reclen);
-            sb.Append(sch);
+            sb.Append(header_text);
             sb.Append("\r\n");
             foreach (CellMeta cm in allCellsMeta)
             {
@@ -707,12 +707,12 @@ public class OpenExcel
     {
         if (cell_value.Length == 0)
         {
-            sb.Append(" ");
+            cell_text.Append(" ");
             cell_value = " ";
         }
-        // The bytes include the leading tab in sb, but cell_len counts only the value. Column
-        // widths therefore exclude separators.
-        byte[] cell_byte = GetEncoding().GetBytes(sb.ToString());
+        // The bytes include the leading tab in cell_text, but cell_len counts only the value.
+        // Column widths therefore exclude separators.
+        byte[] cell_byte = GetEncoding().GetBytes(cell_text.ToString());
         cell_len = GetEncoding().GetByteCount(cell_value);
         row_col_len += cell_len;
         if (row_idx != 1)
@@ -756,7 +756,7 @@ public class OpenExcel
 
             if (only_column_header == true || IsSelectedColumn(GetCellIndex()) == true )
             {
-                sch.AppendFormat("{0}\t", cell_value);
+                header_text.AppendFormat("{0}\t", cell_value);
             }
             return ;
         }
@@ -796,10 +796,10 @@ public class OpenExcel
                         cm.n_type_count++;
                         // Counts the digits after the last decimal separator. For example,
                         // "12.345" gives 6 - 2 - 1 = 3. A separator at position 0 is not counted.
-                        if (cell_value.LastIndexOf(invariantProvider.NumberDecimalSeparator) > 0)
+                        if (cell_value.LastIndexOf(numberFormat.NumberDecimalSeparator) > 0)
                         {
                             int cur_max_dec_count = cell_value.Length -
-                                                    cell_value.LastIndexOf(invariantProvider.NumberDecimalSeparator) -
+                                                    cell_value.LastIndexOf(numberFormat.NumberDecimalSeparator) -
                                                     1;
                             if (cur_max_dec_count > cm.max_dec_count)
                             {
@@ -961,20 +961,20 @@ public class OpenExcel
                 cell_type = 'N';
                 double dblCellValue = double.Parse(cell_value, CultureInfo.InvariantCulture);
                 dblCellValue = Math.Round(dblCellValue, 6);
-                cell_value = dblCellValue.ToString(invariantProvider);
+                cell_value = dblCellValue.ToString(numberFormat);
                 // Exponent form such as "1E-05" is rewritten as plain digits, "0.00001". If
                 // decimal cannot hold it, the value is formatted and typed as character.
                 if (cell_value.ToLower().IndexOf('e') > 0)
                 {
                     try
                     {
-                        cell_value = decimal.Parse(cell_value, NumberStyles.Float , invariantProvider).ToString(invariantProvider);
+                        cell_value = decimal.Parse(cell_value, NumberStyles.Float , numberFormat).ToString(numberFormat);
                     }
                     catch (Exception) 
                     {
                         try
                         {
-                            string fmt = "#" + invariantProvider.NumberDecimalSeparator + "##0";
+                            string fmt = "#" + numberFormat.NumberDecimalSeparator + "##0";
                             cell_value = double.Parse(cell_value, CultureInfo.InvariantCulture).ToString(fmt);
                             cell_type = 'C';
                         }

@@ -16,9 +16,9 @@ namespace OpenExcelNS
 	{
 		private NumberFormatInfo numberFormat;
 
-		public OpenXmlWriterHelper(NumberFormatInfo invariantProvider)
+		public OpenXmlWriterHelper(NumberFormatInfo numberFormat)
 		{
-			numberFormat = invariantProvider;
+			this.numberFormat = numberFormat;
 		}
 
 		/// <summary>
