@@ -331,9 +331,9 @@ public class OpenExcel
             int lastColumnIndex = -1;
 
             // Access All sheets for firstindex and others
-            using (FileStream excel_ss = new FileStream(excel_filename, FileMode.Open,FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream excel_stream = new FileStream(excel_filename, FileMode.Open,FileAccess.Read, FileShare.ReadWrite))
             {
-                using (SpreadsheetDocument xlWorkbook = SpreadsheetDocument.Open(excel_ss, false))
+                using (SpreadsheetDocument xlWorkbook = SpreadsheetDocument.Open(excel_stream, false))
                 {
                     var workbookPart = xlWorkbook.WorkbookPart;
 
@@ -383,9 +383,9 @@ public class OpenExcel
 
 
             // Process per file for sax implementation in sheet.xml as each worksheet is constructed of rows and cells only
-            using (FileStream excel_ss = new FileStream(excel_filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream excel_stream = new FileStream(excel_filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                using (SpreadsheetDocument xlWorkbook = SpreadsheetDocument.Open(excel_ss, false))
+                using (SpreadsheetDocument xlWorkbook = SpreadsheetDocument.Open(excel_stream, false))
                 {
                     var workbookPart = xlWorkbook.WorkbookPart;
                     var workSheetPart = GetWorkSheetPartFromSheetName(workbookPart, sheetname);
@@ -467,9 +467,9 @@ public class OpenExcel
             StringBuilder sb = new StringBuilder(String.Empty);
 
             int no_of_sheets = 0;
-            using (FileStream excel_ss = new FileStream(excel_filename, FileMode.Open,FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream excel_stream = new FileStream(excel_filename, FileMode.Open,FileAccess.Read, FileShare.ReadWrite))
             {
-                using (SpreadsheetDocument document = SpreadsheetDocument.Open(excel_ss, false))
+                using (SpreadsheetDocument document = SpreadsheetDocument.Open(excel_stream, false))
                 {
                     WorkbookPart workbookPart = document.WorkbookPart;
                     foreach (OpenXmlElement o in workbookPart.Workbook.Sheets)
@@ -1031,7 +1031,7 @@ public class OpenExcel
         // fmtData holds one format letter per column, in the same order as the tab-separated
         // values in each line.
         string[] fmtDataList = fmtData.Split('\t');
-        foreach (var _columnValue in line.Split('\t'))
+        foreach (var columnValue in line.Split('\t'))
         {
             List<OpenXmlAttribute> attributes = new List<OpenXmlAttribute>();
             string columnLetter = CellHelper.ColumnIndexToColumnLetter(columnCount + 1) + (lineCount + 1).ToString();
@@ -1041,33 +1041,33 @@ public class OpenExcel
             // format.
             if (lineCount == 0) // column headers
             {
-		        int cFormatted = cellFormatsCount - 1;
-                attributes.Add(new OpenXmlAttribute("s", null, cFormatted.ToString()));
-                openXmlExportHelper.WriteCellValueSax(writer, _columnValue, CellValues.InlineString , columnLetter, cFormatted , attributes);
+		        int headerFormat = cellFormatsCount - 1;
+                attributes.Add(new OpenXmlAttribute("s", null, headerFormat.ToString()));
+                openXmlExportHelper.WriteCellValueSax(writer, columnValue, CellValues.InlineString , columnLetter, headerFormat , attributes);
                 
             }
-            else  //Propagation
+            else  // data rows
             {
                 CellValues columnFormat = GetColumnFmt(fmtDataList, columnCount, lineCount);
                 if (columnFormat == CellValues.Date)
                 {
                     // Empty date values and values that fail to parse produce no cell at all.
-                    if (_columnValue.Trim().Length > 0) 
+                    if (columnValue.Trim().Length > 0) 
                     {
                         int dataFormat = cellFormatsCount - 5;
                         try
                         { 
                             DateTime myDateValue;
-                            myDateValue = DateTime.Parse(_columnValue, System.Globalization.CultureInfo.InvariantCulture);
+                            myDateValue = DateTime.Parse(columnValue, System.Globalization.CultureInfo.InvariantCulture);
 
                             // The value length picks the style: 10 characters for a plain date, 8
                             // for a time (its serial keeps no date), anything else for date and time.
-                            if (_columnValue.Trim().Length == 10) 
+                            if (columnValue.Trim().Length == 10) 
                             {
                                 dataFormat = cellFormatsCount - 5;
                                 attributes.Add(new OpenXmlAttribute("s", null, dataFormat.ToString()));
                             } 
-                            else if (_columnValue.Trim().Length == 8 ) 
+                            else if (columnValue.Trim().Length == 8 ) 
                             {
                                 dataFormat = cellFormatsCount - 6;
                                 myDateValue = new DateTime(myDateValue.TimeOfDay.Ticks);
@@ -1092,7 +1092,7 @@ public class OpenExcel
                 {
 		                int dataFormat = cellFormatsCount - 8;
                         attributes.Add(new OpenXmlAttribute("s", null, dataFormat.ToString()));
-                        openXmlExportHelper.WriteCellValueSax(writer, _columnValue, columnFormat, columnLetter, dataFormat, attributes);
+                        openXmlExportHelper.WriteCellValueSax(writer, columnValue, columnFormat, columnLetter, dataFormat, attributes);
                 }
             }
             
@@ -1131,7 +1131,7 @@ public class OpenExcel
 
             int lineCount = 0;
             // A single line from shared memory must fit in this buffer.
-            byte[] bSarray = new byte[262144]; //256KB Buffer
+            byte[] lineBytes = new byte[262144]; //256KB Buffer
 
             // The map and both events are named by process id and index, which the writing process
             // must use too.
@@ -1147,28 +1147,28 @@ public class OpenExcel
                     while (true)
                     {
                         eventMainWriteDone.WaitOne();
-                        int bc;
-                        int bc1 = 0;
+                        int lastByte;
+                        int lineLength = 0;
                         while (true)
                         {
-                            bc1 = 0;
+                            lineLength = 0;
                             do
                             {
                                 // Reads one line. A 0 byte or the end of the stream ends the
                                 // block, CR is dropped and LF ends the line.
-                                bc = stream.ReadByte();
+                                lastByte = stream.ReadByte();
 
-                                if (bc != -1 && bc != 0 && bc != '\r' && bc != '\n')
+                                if (lastByte != -1 && lastByte != 0 && lastByte != '\r' && lastByte != '\n')
                                 {
-                                    bSarray[bc1] = ((byte)bc);
-                                    bc1++;
+                                    lineBytes[lineLength] = (byte)lastByte;
+                                    lineLength++;
                                 }
                             }
-                            while ((bc != -1) && (bc != 0 && bc != '\n'));
+                            while ((lastByte != -1) && (lastByte != 0 && lastByte != '\n'));
 
-                            int charCount = Encoding.UTF8.GetCharCount(bSarray, 0, bc1);
+                            int charCount = Encoding.UTF8.GetCharCount(lineBytes, 0, lineLength);
                             char[] chars = new char[charCount];
-                            charCount = Encoding.UTF8.GetChars(bSarray, 0, bc1, chars, 0);
+                            charCount = Encoding.UTF8.GetChars(lineBytes, 0, lineLength, chars, 0);
                             var s = new string(chars, 0, charCount);
                             // An empty line means the current block is exhausted.
                             if (string.IsNullOrEmpty(s))
@@ -1184,18 +1184,18 @@ public class OpenExcel
 
                         // The byte after the terminator tells whether more data follows. A second
                         // 0 marks the end of the transfer.
-                        int bc2 = stream.ReadByte();
+                        int byteAfterBlock = stream.ReadByte();
                         // The view is rewound and the writer is signalled that the block was
                         // consumed, so it can write the next one into the same space.
                         stream.Position = 0; 
                         eventThreadReadDone.Set();
                         if (lineCount == 1)
                         {
-                            if (bc != 0)
+                            if (lastByte != 0)
                             {
                                 continue;
                             }
-                            if (bc2 != 0)
+                            if (byteAfterBlock != 0)
                             {
                                 continue;
                             }
@@ -1203,7 +1203,7 @@ public class OpenExcel
                         }
                         else
                         {
-                            if ((bc == 0) && (stream.ReadByte() == 0))
+                            if ((lastByte == 0) && (stream.ReadByte() == 0))
                             {
                                 break;
                             }
