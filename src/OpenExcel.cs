@@ -57,11 +57,11 @@ public class OpenExcel
     /// the gap between the two references. For example, C (3) then F (6) gives 6 - 3 - 1 = 2. On
     /// the first cell of a row it is the gap from the sheet's first used column.
     /// </summary>
-    private int IsSkip(int firstColumnIndex)
+    private int CountSkippedColumns(int firstColumnIndex)
     {
         if (prevCell != null && prevCell.CellReference != null)
         {
-            int prevCellIndex = CellHelper.GetColumnIndexFromName((prevCell.CellReference.Value));
+            int prevCellIndex = CellHelper.GetColumnIndexFromName(prevCell.CellReference.Value);
             return cell_idx - prevCellIndex - 1;
         }
         else
@@ -144,7 +144,7 @@ public class OpenExcel
     /// </summary>
     private int PrependCellPad(int firstColumnIndex, ref BinaryWriter bw)
     {
-        int headCellPad = IsSkip(firstColumnIndex);
+        int headCellPad = CountSkippedColumns(firstColumnIndex);
         for (int i =  0; i < headCellPad; i++)
         {
             if (only_meta == false && row_idx > 1 && IsSelectedColumn(GetCellIndex()))
@@ -295,7 +295,7 @@ public class OpenExcel
                     return;
                 }
 
-		// These are reset per row so IsSkip measures gaps from the row's first column.
+		// These are reset per row so CountSkippedColumns measures gaps from the row's first column.
 		prevCell = null;
 		cell_inc_idx = 1;
 
@@ -352,7 +352,7 @@ public class OpenExcel
                                         currentCell = (Cell)reader.LoadCurrentElement();
                                         if (currentCell.CellReference != null)
                                         {
-                                            int currentIndex = CellHelper.GetColumnIndexFromName((currentCell.CellReference.Value));
+                                            int currentIndex = CellHelper.GetColumnIndexFromName(currentCell.CellReference.Value);
 
                                             if (currentIndex < firstColumnIndex)
                                             {
@@ -980,7 +980,6 @@ public class OpenExcel
                         }
                         catch (Exception) 
                         {
-                            cell_value = cell_value.ToString();
                             cell_type = 'C';
                         }
                     }
