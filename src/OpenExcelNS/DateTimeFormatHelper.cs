@@ -28,7 +28,7 @@ namespace OpenExcelNS
 
 		static Dictionary<uint, NumberingFormat> GetDateTimeCellFormats(WorkbookPart workbookPart)
 		{
-			Dictionary<uint, NumberingFormat> _dateTimeCellFormats = new Dictionary<uint, NumberingFormat>();
+			Dictionary<uint, NumberingFormat> dateTimeCellFormats = new Dictionary<uint, NumberingFormat>();
 			Dictionary<uint, NumberingFormat> numberFormats = new Dictionary<uint, NumberingFormat>();
 			UInt32 index = 0;
 
@@ -58,17 +58,17 @@ namespace OpenExcelNS
 					{
 						var formatReader = new FormatReader() { FormatString = numberFormats[cellFormat.NumberFormatId.Value].FormatCode.InnerText };
 						if (formatReader.IsDateFormatString())
-							_dateTimeCellFormats.Add(index, numberFormats[cellFormat.NumberFormatId.Value]);
+							dateTimeCellFormats.Add(index, numberFormats[cellFormat.NumberFormatId.Value]);
 					}
 					else if(builtInDateTimeNumberFormats.ContainsKey(cellFormat.NumberFormatId.Value))
 					{
-						_dateTimeCellFormats.Add(index, builtInDateTimeNumberFormats[cellFormat.NumberFormatId.Value]);
+						dateTimeCellFormats.Add(index, builtInDateTimeNumberFormats[cellFormat.NumberFormatId.Value]);
 					}
 				}
 				index++;
 			}
 
-			return _dateTimeCellFormats;
+			return dateTimeCellFormats;
 		}
 
 		/// <summary>
@@ -78,21 +78,21 @@ namespace OpenExcelNS
 		/// <returns>A Dictionary containing CellKeys and all NumberFormats with their assigned Time.</returns>
 		static Dictionary<uint, NumberingFormat> GetDateTimeCellWithTimeFormats()
 		{
-			Dictionary<uint, NumberingFormat> _dateTimeCellWithTimeFormats = new Dictionary<uint, NumberingFormat>();
+			Dictionary<uint, NumberingFormat> dateTimeCellWithTimeFormats = new Dictionary<uint, NumberingFormat>();
 			foreach (var dateTimeFormat in _dateTimeCellFormats)
 			{
 				// Built-in entries carry only an id and no FormatCode, so they are recognised by
 				// id here rather than by the pattern.
 				if (builtInTimeNumberFormats.ContainsKey(dateTimeFormat.Value.NumberFormatId.Value))
 				{
-					_dateTimeCellWithTimeFormats.Add(dateTimeFormat.Key, dateTimeFormat.Value);
+					dateTimeCellWithTimeFormats.Add(dateTimeFormat.Key, dateTimeFormat.Value);
 				}
 				else if (dateTimeFormat.Value.FormatCode != null && timeFormatRegex.Match(dateTimeFormat.Value.FormatCode.Value).Success)
 				{
-					_dateTimeCellWithTimeFormats.Add(dateTimeFormat.Key, dateTimeFormat.Value);
+					dateTimeCellWithTimeFormats.Add(dateTimeFormat.Key, dateTimeFormat.Value);
 				}
 			}
-			return _dateTimeCellWithTimeFormats;
+			return dateTimeCellWithTimeFormats;
 		}
 
 		/// <summary>
@@ -116,7 +116,7 @@ namespace OpenExcelNS
 
 		/// <summary>
 		/// Returns whether a given cell is one that contains datetime fields with times.
-		/// The method searches cells whose StyleIndex has been mapped in the GetDateTimeCellWithTimeFormat dictionary.
+		/// The method searches cells whose StyleIndex has been mapped in the _dateTimeCellWithTimeFormats dictionary.
 		/// If the StyleIndex can be found within the Dictionary, the cell contains datetime and time data.
 		/// </summary>
 		/// <param name="cell">Celltype to check for Datetime with Time value.</param>
@@ -126,7 +126,7 @@ namespace OpenExcelNS
 			if (cell.StyleIndex == null)
 				return false;
 			// Unlike IsDateTimeCell, the stored value is not checked to be numeric here.
-			return _dateTimeCellWithTimeFormats.ContainsKey((uint)cell.StyleIndex);
+			return _dateTimeCellWithTimeFormats.ContainsKey(cell.StyleIndex);
 		}
 
 		static uint[] builtInDateTimeNumberFormatIDs =
@@ -147,12 +147,12 @@ namespace OpenExcelNS
 		/// </summary>
 		static Regex dateTimeFormatRegex = new Regex(@"((?=([^[]*\[[^[\]]*\])*([^[]*[ymdhs]+[^\]]*))|.*\[(h|mm|ss)\].*)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
-		static uint[] builtInTimeNumberFormartIDs =
+		static uint[] builtInTimeNumberFormatIDs =
 		{
 			18, 19, 20, 21, 22, 32, 33, 34, 35, 45, 46, 47, 52, 53, 55, 56
 		};
 
-		static Dictionary<uint, NumberingFormat> builtInTimeNumberFormats = builtInTimeNumberFormartIDs.ToDictionary(
+		static Dictionary<uint, NumberingFormat> builtInTimeNumberFormats = builtInTimeNumberFormatIDs.ToDictionary(
 			id => id,
 			id => new NumberingFormat { NumberFormatId = id }
 		);
