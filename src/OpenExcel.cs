@@ -330,7 +330,6 @@ public class OpenExcel
 
             int lastColumnIndex = -1;
 
-            // Access All sheets for firstindex and others
             using (FileStream excel_stream = new FileStream(excel_filename, FileMode.Open,FileAccess.Read, FileShare.ReadWrite))
             {
                 using (SpreadsheetDocument xlWorkbook = SpreadsheetDocument.Open(excel_stream, false))

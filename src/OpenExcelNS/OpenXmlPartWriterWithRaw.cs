@@ -6,7 +6,7 @@ using System.Xml;
 namespace OpenExcelNS
 {
 	/// <summary>
-	/// Wraps the OpenXmlWriter class. 
+	/// An OpenXmlPartWriter that can also write raw XML.
 	/// </summary>
 	public class OpenXmlPartWriterWithRaw : OpenXmlPartWriter
 	{
